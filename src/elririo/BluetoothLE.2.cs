@@ -1059,6 +1059,7 @@ namespace elririo
 						if (gattServiceResult != null && gattServiceResult.Status == GattCommunicationStatus.Success) serv = gattServiceResult.Services[0];
 						if (serv != null)
 						{
+							ConnectionStatus = bluetoothLeDevice.ConnectionStatus;
 							BluetoothLog("Service " + serv.Uuid.ToString() + ": " + serv.Session.SessionStatus);
 							if (!Dll.OpenTimeOut)
 							{
