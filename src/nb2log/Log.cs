@@ -58,6 +58,11 @@ namespace nb2log
 
 		static DateTime dtInit = DateTime.Now;
 
+		// Sets dtInit before the first GetLine reads the clock, so the elapsed time is never negative.
+		static Log()
+		{
+		}
+
 		/// <summary>Получить строку из сообщения и счетчика</summary>
 		private static string GetLine(string str)
 		{
