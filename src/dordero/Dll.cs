@@ -437,8 +437,6 @@ namespace dordero
         {
             if (Id != nb2Id)
                 return Result.ErrId;
-            // This returns acquisitionSettings21's data settings, whose rate and range are updated
-            // only when acquisition starts.
             DataSettings = acquisitionSettings21.DataSettings;
             return Result.ErrOk;
         }
@@ -1491,6 +1489,8 @@ namespace dordero
             // acquisitionSettings21.
             acquisitionSettings.DataSettings.EnabledChannels = (UInt16)EnabledChannels;
             acquisitionSettings21.DataSettings.EnabledChannels = EnabledChannels;
+            acquisitionSettings21.DataSettings.DataRate = DataRate;
+            acquisitionSettings21.DataSettings.InputRange = InputRange;
             nb2log.Log.Put("Settings.DataRate = {0}", acquisitionSettings.DataSettings.DataRate);
             nb2log.Log.Put("Settings.InputRange = {0}", acquisitionSettings.DataSettings.InputRange);
             nb2log.Log.Put("Settings.EnabledChannels = 0x{0:X8}", acquisitionSettings.DataSettings.EnabledChannels);
