@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using dordero;
+using Stubs;
+using Xunit;
+
+// The Dll class is all static state: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace dordero.Tests
+{
+	/// <summary>
+	/// A simulated amplifier in range and the library started in manual scanning mode with the
+	/// amplifier found; disposing closes, ends the library and takes the amplifier out of range.
+	/// </summary>
+	sealed class Device : IDisposable
+	{
+		public readonly Amplifier Amplifier;
+		public readonly int Id;
+
+		public Device(bool sixteen, bool automatic = false, uint serial = 1234)
+		{
+			Amplifier = NewAmplifier(sixteen, serial);
+			Amplifier.PutInRange();
+			if (automatic)
+				Dll.nb2ApiInit();
+			else
+			{
+				Dll.nb2ApiInitExt();
+				Dll.nb2StartScanning();
+			}
+			Id = FindId();
+		}
+
+		public static Amplifier NewAmplifier(bool sixteen, uint serial)
+		{
+			var amplifier = sixteen
+				? new Amplifier("NB2-EEG16-" + serial, 0xC0FFEE000016, "1900")
+				: new Amplifier("NB2-EEG21-" + serial, 0xC0FFEE000021, "2100");
+			amplifier.Set(Uuids.FirmwareRevision, "1.4.2");
+			return amplifier;
+		}
+
+		public static int FindId()
+		{
+			Assert.True(WaitFor(() => Dll.nb2GetCount() > 0), "device not found");
+			return Dll.nb2GetId(0);
+		}
+
+		public Device Opened()
+		{
+			Assert.Equal(Dll.Result.ErrOk, Dll.nb2Open(Id));
+			return this;
+		}
+
+		public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+		{
+			var watch = Stopwatch.StartNew();
+			while (!condition())
+			{
+				if (watch.ElapsedMilliseconds > milliseconds) return false;
+				Thread.Sleep(10);
+			}
+			return true;
+		}
+
+		public static byte[] Bytes(object structure)
+		{
+			var bytes = new byte[Marshal.SizeOf(structure)];
+			var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+			Marshal.StructureToPtr(structure, handle.AddrOfPinnedObject(), false);
+			handle.Free();
+			return bytes;
+		}
+
+		public static T Structure<T>(byte[] bytes)
+		{
+			var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+			T structure = Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject());
+			handle.Free();
+			return structure;
+		}
+
+		/// <summary>The last command with this code that the amplifier received.</summary>
+		public byte[] Command(byte code)
+		{
+			return Amplifier.Commands.LastOrDefault(c => c[0] == code);
+		}
+
+		public void Dispose()
+		{
+			Dll.nb2Stop(Id);
+			Dll.nb2Close(Id);
+			Dll.nb2ApiDone();
+			Amplifier.ClearRange();
+		}
+	}
+}
