@@ -247,6 +247,12 @@ namespace elririo
 				case "Acquisition information":
 				eventType = EventType.AcqInfo;
 				break;
+				case "Battery info":
+				case "MemoryCard":
+				case "UartParameters":
+				case "UartRead":
+				eventType = EventType.Result;
+				break;
 			}
 			return eventType;
 		}
