@@ -50,14 +50,8 @@ namespace dordero.Tests
 				// Records of the channels, a zero and the sample counter.
 				int record = channels + 2;
 				var data = new int[record * 200];
-				int bytes = 0;
-				fixed (int* p = data)
-				{
-					Assert.Equal(0, Dll.nb2GetData(device.Id, (byte*)p, (uint)(record * 4 - 1)));
-					for (int tries = 0; bytes < data.Length * 4 && tries < 500; tries++, System.Threading.Thread.Sleep(10))
-						bytes += Dll.nb2GetData(device.Id, (byte*)p + bytes, (uint)(data.Length * 4 - bytes));
-				}
-				Assert.Equal(data.Length * 4, bytes);
+				fixed (int* p = data) Assert.Equal(0, Dll.nb2GetData(device.Id, (byte*)p, (uint)(record * 4 - 1)));
+				Assert.Equal(data.Length * 4, Device.ReadData(device.Id, data));
 				// The device counts packets from 1, and the library numbers samples from packet * samples.
 				int first = sixteen ? 4 : 3;
 				for (int r = 0; r < 200; r++)

@@ -68,6 +68,16 @@ namespace dordero.Tests
 			return true;
 		}
 
+		/// <summary>Reads samples until the buffer is full or five seconds pass; the bytes read.</summary>
+		public static unsafe int ReadData(int id, int[] data)
+		{
+			int bytes = 0;
+			fixed (int* p = data)
+				for (int tries = 0; bytes < data.Length * 4 && tries < 500; tries++, Thread.Sleep(10))
+					bytes += Dll.nb2GetData(id, (byte*)p + bytes, (uint)(data.Length * 4 - bytes));
+			return bytes;
+		}
+
 		public static byte[] Bytes(object structure)
 		{
 			var bytes = new byte[Marshal.SizeOf(structure)];

@@ -7,7 +7,7 @@ namespace dordero.Tests
 	public class LoggingTests
 	{
 		/// <summary>The name as a zero-ended UTF-16 string, in the 256 bytes that the call reads.</summary>
-		static unsafe int StartLogging(int level, string file)
+		internal static unsafe int StartLogging(int level, string file)
 		{
 			var buffer = new byte[256];
 			Encoding.Unicode.GetBytes(file).CopyTo(buffer, 0);
