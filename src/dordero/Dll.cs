@@ -1004,7 +1004,7 @@ namespace dordero
             }
             // A device that reappears after an unexpected disconnect is reopened and restarted
             // here while acquisition was running.
-            if(dev.Name.Equals(LastDevName))
+            if(proj_str.Equals(LastDevName))
                 TryToConnect();
         }
 
