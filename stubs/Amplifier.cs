@@ -58,8 +58,8 @@ namespace Stubs
 
 	public class Amplifier
 	{
-		public const int PageSize = 56;
-		public const int PagesCount = 256;
+		const int PageSize = 56;
+		const int PagesCount = 256;
 		/// <summary>Length of the signature that the library appends to every write.</summary>
 		const int SignLen = 32;
 		/// <summary>The 21-channel model keeps its calibration record in memory from page 1.</summary>
@@ -77,6 +77,7 @@ namespace Stubs
 		readonly List<byte[]> commands = new List<byte[]>();
 		byte[] memoryRequest = new byte[3];
 		BluetoothLEDevice connection;
+		// Odd while streaming.
 		int streamGeneration;
 		uint enabledChannels;
 		int dataRateHz;
@@ -99,8 +100,8 @@ namespace Stubs
 
 		public string Name { get; }
 		public ulong Address { get; }
-		public bool Is16Channel { get { return Name.Contains("NB2-EEG16"); } }
-		public int ChannelsCount { get { return Is16Channel ? 16 : 21; } }
+		bool Is16Channel { get { return Name.Contains("NB2-EEG16"); } }
+		int ChannelsCount { get { return Is16Channel ? 16 : 21; } }
 		int SamplesPerPacket { get { return Is16Channel ? 4 : 3; } }
 
 		/// <summary>Memory pages; erased flash reads 0xFF.</summary>
@@ -284,9 +285,14 @@ namespace Stubs
 			return GattCommunicationStatus.Success;
 		}
 
+		bool InMemory(Guid uuid)
+		{
+			return uuid == new Guid(Uuids.Calib) && !Is16Channel;
+		}
+
 		byte[] Load(Guid uuid)
 		{
-			if (uuid == new Guid(Uuids.Calib) && !Is16Channel)
+			if (InMemory(uuid))
 			{
 				byte[] record = Memory.Skip(CalibrationPage21 * PageSize).Take(CalibrationSize21).ToArray();
 				return record.All(b => b == 0xFF) ? new byte[0] : record;
@@ -297,7 +303,7 @@ namespace Stubs
 
 		void Store(Guid uuid, byte[] value)
 		{
-			if (uuid == new Guid(Uuids.Calib) && !Is16Channel)
+			if (InMemory(uuid))
 			{
 				byte[] record = Enumerable.Repeat((byte)0xFF, CalibrationSize21).ToArray();
 				Array.Copy(value, record, Math.Min(value.Length, record.Length));

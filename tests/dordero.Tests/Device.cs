@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -85,14 +84,6 @@ namespace dordero.Tests
 			Marshal.StructureToPtr(structure, handle.AddrOfPinnedObject(), false);
 			handle.Free();
 			return bytes;
-		}
-
-		public static T Structure<T>(byte[] bytes)
-		{
-			var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-			T structure = Marshal.PtrToStructure<T>(handle.AddrOfPinnedObject());
-			handle.Free();
-			return structure;
 		}
 
 		/// <summary>The last command with this code that the amplifier received.</summary>
