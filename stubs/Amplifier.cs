@@ -345,7 +345,9 @@ namespace Stubs
 			packetCounter = 0;
 			previous = new int[ChannelsCount];
 			int generation = ++streamGeneration;
-			new Thread(() => Stream(generation)) { IsBackground = true }.Start();
+			// A new or dropped connection stops the stream, so its characteristic stays the same.
+			GattCharacteristic data = connection?.FindCharacteristic(new Guid(Uuids.AcqData));
+			new Thread(() => Stream(generation, data)) { IsBackground = true }.Start();
 		}
 
 		void StopStream()
@@ -353,7 +355,7 @@ namespace Stubs
 			if (streamGeneration % 2 == 1) streamGeneration++;
 		}
 
-		void Stream(int generation)
+		void Stream(int generation, GattCharacteristic data)
 		{
 			var watch = Stopwatch.StartNew();
 			long sent = 0;
@@ -366,7 +368,7 @@ namespace Stubs
 					{
 						if (streamGeneration != generation) return;
 						byte[] packet = EncodePacket();
-						if (packet != null) connection?.FindCharacteristic(new Guid(Uuids.AcqData))?.Notify(packet);
+						if (packet != null) data?.Notify(packet);
 					}
 					if (streamGeneration != generation) return;
 				}
