@@ -111,7 +111,8 @@ namespace Windows.Devices.Bluetooth.Advertisement
 	}
 
 	/// <summary>
-	/// While started, reports every amplifier in range again and again from its own thread.
+	/// While started, reports every amplifier in range again and again from its own thread,
+	/// each report 20 ms after the one before (more than the system tick), as separate radios advertise.
 	/// </summary>
 	public class BluetoothLEAdvertisementWatcher
 	{
@@ -153,6 +154,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
 						if (generation != current) return;
 						Received?.Invoke(this, amplifier.Advertise());
 					}
+					Thread.Sleep(20);
 				}
 				Thread.Sleep(20);
 			}
