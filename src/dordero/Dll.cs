@@ -917,6 +917,8 @@ namespace dordero
                 Close(id);
             devices.Clear();
             LastDevName = String.Empty;
+            DeviceOpened = false;
+            nb2Id = -1;
             if (t1 != null)
             {
                 t1.Dispose();
