@@ -1884,13 +1884,13 @@ namespace dordero
                 if (Offset + Size > allMemSize)
                     return Result.ErrParam;
             }
-            byte[] buff = new byte[Size];
-            if (!LoadProtEEPROM(ref buff, Size))
+            byte[] buff = new byte[Offset + Size];
+            if (!LoadProtEEPROM(ref buff, Offset + Size))
             {
                 nb2log.Log.Put("nb2GetProtData fail");
                 return Result.ErrFail;
             }
-            Marshal.Copy(buff, 0, (IntPtr)Buffer, (int)Size);
+            Marshal.Copy(buff, (int)Offset, (IntPtr)Buffer, (int)Size);
             nb2log.Log.Put("nb2GetProtData ok");
             return Result.ErrOk;
         }

@@ -52,7 +52,7 @@ namespace dordero.Tests
 			using (var device = new Device(sixteen, serial: 1234).Opened())
 			{
 				byte[] record = Record(model, 1234);
-				var read = new byte[record.Length];
+				var read = new byte[record.Length - 100];
 				fixed (byte* p = record) Assert.Equal(Dll.Result.ErrParam, Dll.nb2SetProtData(device.Id, p, 56 * 20 + 1));
 				fixed (byte* p = read) Assert.Equal(Dll.Result.ErrParam, Dll.nb2GetProtData(device.Id, 1, p, 56 * 20));
 
@@ -61,8 +61,8 @@ namespace dordero.Tests
 				Assert.False(AllowedAfterReopen(device, Record(model, 999), "Model or SerialNumber not equal"));
 				Assert.False(AllowedAfterReopen(device, record, "ShieldVerify fail"));
 				Assert.Equal(record, device.Amplifier.Memory.Skip(page * 56).Take(record.Length));
-				fixed (byte* p = read) Assert.Equal(Dll.Result.ErrOk, Dll.nb2GetProtData(device.Id, 0, p, (uint)read.Length));
-				Assert.Equal(record, read);
+				fixed (byte* p = read) Assert.Equal(Dll.Result.ErrOk, Dll.nb2GetProtData(device.Id, 100, p, (uint)read.Length));
+				Assert.Equal(record.Skip(100), read);
 
 				byte[] key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
 				fixed (byte* p = key) Assert.Equal(Dll.Result.ErrOk, Dll.nb2Unprotect(device.Id, p));
