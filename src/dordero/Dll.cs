@@ -1520,8 +1520,8 @@ namespace dordero
             {
                 nb2log.Log.Put("AcquisitionStart NB2_EEG21");
                 // Settings are kept in the 16-channel structure and copied into the 21-channel one
-                // just before starting; only EnabledChannels is set on acquisitionSettings21
-                // directly.
+                // just before starting; ApplyDataSettings also sets the data settings on
+                // acquisitionSettings21 directly.
                 acquisitionSettings21.Mode = acquisitionSettings.Mode;
                 acquisitionSettings21.Ref = acquisitionSettings.Ref;
                 acquisitionSettings21.Adjustment.Boost = acquisitionSettings.Adjustment.Boost;
