@@ -11,7 +11,7 @@ namespace dordero.Tests
 		public void AutomaticScanningListsEachDeviceInRangeUnderAnIdWithSerialAndModelFromItsKey()
 		{
 			Device.NewAmplifier(false, 77).PutInRange();
-			using (var device = new Device(sixteen: true, automatic: true, serial: 4321))
+			using (new Device(sixteen: true, automatic: true, serial: 4321))
 			{
 				Assert.True(Device.WaitFor(() => Dll.nb2GetCount() == 2), "second device not listed");
 				int[] ids = { Dll.nb2GetId(0), Dll.nb2GetId(1) };
