@@ -151,7 +151,7 @@ namespace Stubs
 			lock (sync) refused.Add(new Guid(uuid));
 		}
 
-		/// <summary>Leaves the characteristic out of the GATT table of later connections.</summary>
+		/// <summary>Leaves the characteristic or service out of the GATT table of later connections.</summary>
 		public void Hide(string uuid)
 		{
 			lock (sync) hidden.Add(new Guid(uuid));
@@ -242,7 +242,7 @@ namespace Stubs
 			var services = new List<GattDeviceService>();
 			lock (sync)
 			{
-				foreach (string[] row in table)
+				foreach (string[] row in table.Where(row => !hidden.Contains(new Guid(row[0]))))
 				{
 					var service = new GattDeviceService(new Guid(row[0]));
 					foreach (string uuid in row.Skip(1))

@@ -51,8 +51,8 @@ namespace Windows.Devices.Bluetooth
 			if (Amplifier.Connect(this))
 			{
 				if (services == null) services = Amplifier.CreateServices(this);
-				var found = services.FindAll(s => s.Uuid == serviceUuid);
-				if (found.Count > 0) result = new GattDeviceServicesResult { Status = GattCommunicationStatus.Success, Services = found };
+				// A service that the device lacks is not an error: the list comes back empty.
+				result = new GattDeviceServicesResult { Status = GattCommunicationStatus.Success, Services = services.FindAll(s => s.Uuid == serviceUuid) };
 			}
 			return new AsyncOperation<GattDeviceServicesResult>(result);
 		}
