@@ -1045,6 +1045,8 @@ namespace elririo
 						CancellationTokenSource cts = new CancellationTokenSource((int)TimeOut);
 						CancellationToken ct = cts.Token;
 						Guid guid = servicesGuids[j];
+						gattServiceResult = null;
+						serv = null;
 						try
 						{
 							task = Task.Run(() => bluetoothLeDevice.GetGattServicesForUuidAsync(guid, BluetoothCacheMode.Uncached), ct);
@@ -1062,7 +1064,7 @@ namespace elririo
 						{
 							BluetoothLog("Exception: GetGattService error. " + ex.Message);
 						}
-						if (gattServiceResult != null && gattServiceResult.Status == GattCommunicationStatus.Success) serv = gattServiceResult.Services[0];
+						if (gattServiceResult != null && gattServiceResult.Status == GattCommunicationStatus.Success && gattServiceResult.Services.Count > 0) serv = gattServiceResult.Services[0];
 						if (serv != null)
 						{
 							ConnectionStatus = bluetoothLeDevice.ConnectionStatus;
