@@ -1,7 +1,9 @@
 // Stand-in for the Windows Runtime's Windows.Foundation types that the library calls
-// (an awaitable IAsyncOperation<T> and TypedEventHandler), so that it builds and runs off Windows.
+// (an awaitable IAsyncOperation<T>, its AsTask and TypedEventHandler), so that it builds and runs off Windows.
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
+using Windows.Foundation;
 
 namespace Windows.Foundation
 {
@@ -25,6 +27,19 @@ namespace Windows.Foundation
 		public TaskAwaiter<TResult> GetAwaiter()
 		{
 			return task.GetAwaiter();
+		}
+	}
+}
+
+namespace System
+{
+	public static class WindowsRuntimeSystemExtensions
+	{
+		/// <summary>The operation as a task that the token cancels if the operation has not completed by then.</summary>
+		public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken)
+		{
+			Func<Task<TResult>> wait = async () => await source;
+			return wait().WaitAsync(cancellationToken);
 		}
 	}
 }
