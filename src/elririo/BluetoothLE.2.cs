@@ -1050,14 +1050,14 @@ namespace elririo
 						try
 						{
 							task = Task.Run(() => bluetoothLeDevice.GetGattServicesForUuidAsync(guid, BluetoothCacheMode.Uncached), ct);
-							gattServiceResult = await task.Result;
+							gattServiceResult = await task.Result.AsTask(ct);
 							if (gattServiceResult == null || gattServiceResult.Status != GattCommunicationStatus.Success)
 							{
 								BluetoothLog("GetGattServicesAsyncTask start again");
 								CancellationTokenSource cts1 = new CancellationTokenSource((int)TimeOut);
 								CancellationToken ct1 = cts1.Token;
 								var task1 = Task.Run(() => bluetoothLeDevice.GetGattServicesForUuidAsync(guid, BluetoothCacheMode.Uncached), ct1);
-								gattServiceResult = await task1.Result;
+								gattServiceResult = await task1.Result.AsTask(ct1);
 							}
 						}
 						catch (Exception ex)
