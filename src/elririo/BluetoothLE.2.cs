@@ -281,6 +281,7 @@ namespace elririo
 				catch (Exception ex)
 				{
 					BluetoothLog("Exception: characteristic.ReadValueAsync() error. " + ex.Message);
+					OnUpdate(Event);
 				}
 
 				if (result != null)
