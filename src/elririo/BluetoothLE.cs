@@ -117,6 +117,7 @@ namespace elririo
 					return;
 				}
 				BluetoothAddresses.Add(args.BluetoothAddress);
+				if (device != null) device.Dispose();
 				// The address is recorded before this await so advertisements from the same device
 				// arriving meanwhile are skipped.
 				device = await BluetoothLEDevice.FromBluetoothAddressAsync(args.BluetoothAddress);
