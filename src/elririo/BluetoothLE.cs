@@ -4,7 +4,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
 using Windows.Devices.Bluetooth.Advertisement;
-using BLE_Utility;
 using System.Collections.Generic;
 using nb2log;
 using System.Threading;

@@ -71,12 +71,3 @@ namespace elririo
 		public Axes Acceleration;
 	}
 }
-
-// Named only in using directives.
-namespace BLE_Utility
-{
-}
-
-namespace Windows.System
-{
-}
