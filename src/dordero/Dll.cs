@@ -376,7 +376,7 @@ namespace dordero
             if (ble.IsInitialModel())
             {
                 Possibility.ChannelsCount = 16;
-                Possibility.UserMemorySize = 168;
+                Possibility.UserMemorySize = Const.UserAreaSize;
             }
             else
             {
@@ -1169,7 +1169,7 @@ namespace dordero
                     // Once more than 64000 ints are queued, whole incoming packets are dropped
                     // rather than partly queued, so a reader that stops polling never makes the
                     // queue grow without bound.
-                    if (data.Count() > 64000)
+                    if (data.Count() > Const.DataBufferCount)
                         return;
                     if (AcquisitionStarted)
                     {
@@ -1219,7 +1219,7 @@ namespace dordero
                 case elririo.EventType.Event:
                     // Events past 1000 queued are dropped per notification in the same way as
                     // data.
-                    if (events.Count() > 1000)
+                    if (events.Count() > Const.EventBufferCount)
                         return;
                     elririo.t_Event _eventDev = new elririo.t_Event();
                     t_nb2Event _event = new t_nb2Event();

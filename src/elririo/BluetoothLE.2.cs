@@ -85,7 +85,7 @@ namespace elririo
 		Stopwatch recordStartTime;
 		MemoryStream recordData;
 		int recordId;
-		int[] prev = new int[21];
+		int[] prev = new int[Dll.Const.ChannelsCountMax];
 		Stopwatch watch = new Stopwatch();
 
 		public bool IsInitialModel()
