@@ -969,12 +969,12 @@ namespace elririo
 		{
 			Log.Put("RecordStart, len = {0}", record.Length);
 
-			SendCommandExt(Command.CmdUnprotect, record);
+			SendCommandExt((Command)Command21.CmdRecordStart, record);
 		}
 
 		public void RecordStop()
 		{
-			SendCommand(Command.CmdSetWaveformFreq);
+			SendCommand((Command)Command21.CmdRecordStop);
 		}
 
 		public void Unprotect(byte[] data)
