@@ -95,12 +95,12 @@ namespace dordero
             if (Id != nb2Id)
                 return Result.ErrId;
             Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            Version.Dll = (ulong)(((ulong)version.Major << 48) | ((ulong)version.Minor << 32) | ((ulong)version.Build << 16) | (ulong)version.Revision);
+            Version.Dll = ((ulong)version.Major << 48) | ((ulong)version.Minor << 32) | ((ulong)version.Build << 16) | (ulong)version.Revision;
             if (ble != null)
                 Version.Firmware = ble.GetVersion();
             else
                 Version.Firmware = 0;
-            nb2log.Log.Put(string.Concat("nb2GetVersion, " + version.ToString()));
+            nb2log.Log.Put("nb2GetVersion, " + version.ToString());
             return Result.ErrOk;
         }
 
@@ -795,8 +795,7 @@ namespace dordero
             bool res = false;
             if (ble.IsInitialModel())
             {
-                CalibrationDev calDev;
-                calDev = new CalibrationDev();
+                CalibrationDev calDev = new CalibrationDev();
                 calDev.Date = Calibration.Date;
                 calDev.Voltage = Calibration.Voltage;
                 // Impedance is stored in units of 100 in a byte, so values above 25500 do not fit.
@@ -837,8 +836,7 @@ namespace dordero
             }
             else
             {
-                CalibrationDev21 calDev;
-                calDev = new CalibrationDev21();
+                CalibrationDev21 calDev = new CalibrationDev21();
                 calDev.Date = Calibration.Date;
                 calDev.Voltage = Calibration.Voltage;
                 calDev.Impedance = (byte)Math.Round(((double)Calibration.Impedance / 100), MidpointRounding.AwayFromZero);
@@ -1026,9 +1024,9 @@ namespace dordero
             // Частота дискретизации
             Property.Rate = dataRateHz[DataRate];
             // Диапазон значений ЭЭГ[В]
-            Property.Range = (float)vRef / (float)coeff;
+            Property.Range = vRef / coeff;
             // Разрешающая способность ЭЭГ[В/бит]
-            Property.Resolution = (float)LSB / coeff;
+            Property.Resolution = LSB / coeff;
 
             nb2log.Log.Put("GetProperty: Rate = {0} Hz; Range = {1} mV; Resolution = {2} V/bit", Property.Rate, Property.Range, (double)Property.Resolution);
         }
@@ -1291,20 +1289,14 @@ namespace dordero
                     // The calibration is decoded before the slot is signalled, so a caller woken
                     // by WaitEvent sees the new gains. A failed read resets the gains to 1.
                     if (eventBLE[6].result == elririo.BleResult.Ok) {
-                        object cal;
                         if (ble.IsInitialModel())
                         {
-                            cal = (CalibrationDev)eventBLE[6].obj;
-                            // This goes through dynamic to reach the CalibrationDev overload at
-                            // run time.
-                            dynamic calDev = (CalibrationDev)cal;
-                            Dll.ApplyCalibration(calDev);
+                            Dll.ApplyCalibration((CalibrationDev)eventBLE[6].obj);
                         }
                         else
                         {
-                            cal = (CalibrationDev21)eventBLE[6].obj;
-                            calibDev21 = (CalibrationDev21)cal;
-                            Dll.ApplyCalibration((CalibrationDev21)cal);
+                            calibDev21 = (CalibrationDev21)eventBLE[6].obj;
+                            Dll.ApplyCalibration(calibDev21);
                         }                        
                         ble.Calibrated = true;
                     } else {
@@ -1336,7 +1328,7 @@ namespace dordero
                     if(ManualScanning)
                         ReconnectionRequired = false;
                     else
-                        ReconnectionRequired = (ClosedByUser == false) ? true : false;
+                        ReconnectionRequired = !ClosedByUser;
                     // A disconnect during Open is passed to the waiting Open as a failed result.
                     if (DeviceOpened == false)
                     {

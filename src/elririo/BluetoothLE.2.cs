@@ -331,13 +331,11 @@ namespace elririo
 									Calibrated = false;
 									if (IsInitialModel())
 									{
-										var Calib = new CalibrationDev();
-										obj = Calib;
+										obj = new CalibrationDev();
 									}
 									else
 									{
-										var Calib = new CalibrationDev21();
-										obj = Calib;
+										obj = new CalibrationDev21();
 									}
 									if (input.Length == Marshal.SizeOf(obj))
 									{
@@ -374,7 +372,7 @@ namespace elririo
 										recordBytesCount += (uint)input.Length;
 										if (recordBytesCount % 2420 == 0)
 										{
-											BluetoothLog(((uint)(100 * recordBytesCount / CurrentRecordInfo.Size)).ToString() + " %");
+											BluetoothLog((100 * recordBytesCount / CurrentRecordInfo.Size).ToString() + " %");
 										}
         								recordData.Write(input, 0, input.Length);
 										DataRead();
@@ -1042,7 +1040,7 @@ namespace elririo
 					BluetoothLog("Cancellation time = " + TimeOut + " ms");
 					for (int j = 0; j < servicesGuids.Length; j++)
 					{
-						Task<Windows.Foundation.IAsyncOperation<Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceServicesResult>> task;
+						Task<Windows.Foundation.IAsyncOperation<GattDeviceServicesResult>> task;
 						CancellationTokenSource cts = new CancellationTokenSource((int)TimeOut);
 						CancellationToken ct = cts.Token;
 						Guid guid = servicesGuids[j];
@@ -1200,7 +1198,7 @@ namespace elririo
 				}
 				for (var idc = 0; idc < pkts.ChannelsCount; idc++)
 				{
-					m = ((EnabledChannels >> (int)idc) & 1) == 0;
+					m = ((EnabledChannels >> idc) & 1) == 0;
 					if (i == 0)
 					{
 						if (!m)
