@@ -83,8 +83,8 @@ namespace dordero
         static double[] CalibGain300mV = new double[Const.ChannelsCountMax];
         static double[] CalibGainImp = new double[Const.ChannelsCountMax];
         static int nb2Id = -1;
-        static System.Timers.Timer t1 = null;
-        static System.Timers.Timer t2 = null;
+        static System.Timers.Timer scanTimer = null;
+        static System.Timers.Timer pauseTimer = null;
         static bool ManualScanning = false;
         public static uint OpenTimeoutS = 9;
         static uint RecordExists = 8;
@@ -917,15 +917,15 @@ namespace dordero
             LastDevName = String.Empty;
             DeviceOpened = false;
             nb2Id = -1;
-            if (t1 != null)
+            if (scanTimer != null)
             {
-                t1.Dispose();
-                t1 = null;
+                scanTimer.Dispose();
+                scanTimer = null;
             }
-            if (t2 != null)
+            if (pauseTimer != null)
             {
-                t2.Dispose();
-                t2 = null;
+                pauseTimer.Dispose();
+                pauseTimer = null;
             }
         }
 
@@ -935,14 +935,14 @@ namespace dordero
                 return;
             if (!ManualScanning)
             {
-                t1 = new System.Timers.Timer();
-                t2 = new System.Timers.Timer();
-                t1.Interval = 5000;
-                t2.Interval = 3000;
+                scanTimer = new System.Timers.Timer();
+                pauseTimer = new System.Timers.Timer();
+                scanTimer.Interval = 5000;
+                pauseTimer.Interval = 3000;
                 // In automatic mode the scanner alternates 5 s on and 3 s off, each timer starting
                 // the other.
-                t1.Elapsed += (s, a) => { bleList.StopScan(); t1.Stop(); t2.Start(); };
-                t2.Elapsed += (s, a) => { bleList.StartScan(); t1.Start(); t2.Stop(); };
+                scanTimer.Elapsed += (s, a) => { bleList.StopScan(); scanTimer.Stop(); pauseTimer.Start(); };
+                pauseTimer.Elapsed += (s, a) => { bleList.StartScan(); scanTimer.Start(); pauseTimer.Stop(); };
             }
         }
 
@@ -952,12 +952,12 @@ namespace dordero
                 return;
             if (bleList.Scanning == false)
                 bleList.StartScan();
-            // t1 and t2 exist only in automatic mode, which is why they are touched only when
-            // ManualScanning is false.
+            // scanTimer and pauseTimer exist only in automatic mode, which is why they are touched
+            // only when ManualScanning is false.
             if(!ManualScanning)
             {
-                t2.Stop();
-                t1.Start();
+                pauseTimer.Stop();
+                scanTimer.Start();
             }
         }
 
@@ -965,8 +965,8 @@ namespace dordero
         {
             if (!ManualScanning)
             {
-                t1.Stop();
-                t2.Stop();
+                scanTimer.Stop();
+                pauseTimer.Stop();
             }
             if ((bleList != null) && (bleList.Scanning == true))
                 bleList.StopScan();
@@ -994,17 +994,17 @@ namespace dordero
         private static void RefreshDeviceList(Object obj, int id)
         {
             DeviceInfo dev = (DeviceInfo)obj;
-            String proj_str = String.Format("{0}-{1}-{2}", dev.Name, dev.Model, dev.Address.ToString());
+            String devName = String.Format("{0}-{1}-{2}", dev.Name, dev.Model, dev.Address.ToString());
             // An identical entry under another id is not added again, so the first id seen for a
             // device stays valid.
-            if (!devices.ContainsValue(proj_str))
+            if (!devices.ContainsValue(devName))
             {
-                devices[id] = proj_str;
-                nb2log.Log.Put("Add: {0}, id = {1}", proj_str, id);
+                devices[id] = devName;
+                nb2log.Log.Put("Add: {0}, id = {1}", devName, id);
             }
             // A device that reappears after an unexpected disconnect is reopened and restarted
             // here while acquisition was running.
-            if(proj_str.Equals(LastDevName))
+            if(devName.Equals(LastDevName))
                 TryToConnect();
         }
 
@@ -1390,9 +1390,9 @@ namespace dordero
                 ble = new elririo.BluetoothLE();
                 ble.UpdateEventHandler += UpdateEvent;
             }
-            String proj_str;
-            devices.TryGetValue(Id, out proj_str);
-            ble.SetDeviceName(proj_str);
+            String devName;
+            devices.TryGetValue(Id, out devName);
+            ble.SetDeviceName(devName);
             ResetCalibration();
             eventBLE[0].ev.Reset();
             OpenTimeOut = false;

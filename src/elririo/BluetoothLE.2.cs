@@ -1152,7 +1152,7 @@ namespace elririo
 			var output = new Int32[(pkts.ChannelsCount + 1) * pkts.SamplesCount];
 			int idx = 0;
 			UpdateEventArgs Event;
-			bool m;
+			bool disabled;
 
 			if (input.Length < 2)
 			{
@@ -1198,10 +1198,10 @@ namespace elririo
 				}
 				for (var idc = 0; idc < pkts.ChannelsCount; idc++)
 				{
-					m = ((EnabledChannels >> idc) & 1) == 0;
+					disabled = ((EnabledChannels >> idc) & 1) == 0;
 					if (i == 0)
 					{
-						if (!m)
+						if (!disabled)
 						{
 							if (j + 3 > input.Length)
 							{
@@ -1219,7 +1219,7 @@ namespace elririo
 					}
 					else
 					{
-						if (!m)
+						if (!disabled)
 						{
 							var ch = (dt64 >> (idc * 2)) & 0x3;
 							int size = ch == 0 ? 1 : ch == 1 ? 2 : ch == 2 ? 3 : 0;
