@@ -1680,8 +1680,7 @@ namespace dordero
                 return Result.ErrSupport;
             // Analog supply is switched on and given 500 ms before the UART parameters are
             // queried.
-            ble.SetAvdd(1
-                /* 1 - include*/);
+            ble.SetAvdd(1 /* 1 - on */);
             System.Threading.Thread.Sleep(500);
             eventBLE[9].ev.Reset();
             ble.GetUartParameters();
